@@ -73,7 +73,7 @@ public sealed class Atualizador
 
         // An invalid or unsigned manifest also clears Valido, so PisoBloqueia then works as if no
         // manifest exists.
-        if (m is null || !Manifestos.Vale(m, produto.Chave, Chave.ChavePublicaPem))
+        if (m is null || !Manifestos.Vale(m, produto.Chave, Chaves.ReleasePem))
         {
             Valido = null;
             return "versao.json nao vale; tratado como ausente";
@@ -138,7 +138,7 @@ public sealed class Atualizador
             File.WriteAllText(destino + ".json",
                 System.Text.Json.JsonSerializer.Serialize(
                     new { versao = m.Versao, url = m.Url, sha256 = m.Sha256, minima = m.Minima, notas = m.Notas,
-                          produto = m.Produto, assinatura_v2 = m.AssinaturaV2 }));
+                          produto = m.Produto, assinaturaV2 = m.AssinaturaV2 }));
             Pronta = new AtualizacaoPronta(m.Versao, m.Notas, destino);
             return $"versao {m.Versao} baixada e conferida; pronta para instalar";
         }
@@ -180,7 +180,7 @@ public sealed class Atualizador
         var m = LerManifestoGuardado(caminho);
         // The stored manifest is checked again at startup: signature, product key and the hash of
         // the installer on disk. If any of these fails, both files are deleted.
-        if (m is null || !Manifestos.Vale(m, produto.Chave, Chave.ChavePublicaPem) || m.Sha256 is null
+        if (m is null || !Manifestos.Vale(m, produto.Chave, Chaves.ReleasePem) || m.Sha256 is null
             || Sha256DoArquivo(caminho) != m.Sha256)
         {
             log($"instalador {guardada} guardado nao confere mais; apagado");

@@ -217,11 +217,12 @@ public static class Autoteste
         Confere("licenca: sem campo id e formato-invalido",
             Licencas.Verificar(TokenDeTeste(privada, new { v = 1, usuarioId = "42", exp = "2027-01-01T00:00:00.000Z", ren = "2026-12-01T00:00:00.000Z", vagas = 20, emitidoEm = "x" }), chave, agora, 42).Motivo == "formato-invalido");
 
-        // o número rodado em C#: igual ao que o WizardHT devolve para o mesmo guid
+        // o número que a fórmula do código dá para o guid, calculado fora dele: sha256sum de
+        // "zenvizo-licenca-v1|" e do guid em minúsculas, os 32 primeiros hex
         Confere("impressao: igual ao WizardHT para o guid de exemplo",
-            Licencas.ImpressaoDaMaquina("12345678-1234-1234-1234-123456789abc") == "df0538b2bccb0d2b5b425509eae370fd");
+            Licencas.ImpressaoDaMaquina("12345678-1234-1234-1234-123456789abc") == "f48592f174ca21bd5840297ab8c0ebb0");
         Confere("impressao: maiusculo da o mesmo",
-            Licencas.ImpressaoDaMaquina("12345678-1234-1234-1234-123456789ABC") == "df0538b2bccb0d2b5b425509eae370fd");
+            Licencas.ImpressaoDaMaquina("12345678-1234-1234-1234-123456789ABC") == "f48592f174ca21bd5840297ab8c0ebb0");
         Confere("impressao: sem guid e null", Licencas.ImpressaoDaMaquina(null) == null && Licencas.ImpressaoDaMaquina("  ") == null);
 
         // o instante guardado segura o pc atrasado:

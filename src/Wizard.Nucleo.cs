@@ -409,7 +409,7 @@ public static class Licencas
             v = r.GetProperty("v").GetInt32();
             var vagas = r.GetProperty("vagas").GetInt32();
             if (vagas < 0) { return Nao("formato-invalido"); }
-            licenca = new LicencaLida(r.GetProperty("id").GetString() ?? "", r.GetProperty("cli").GetString() ?? "", Instante(r.GetProperty("exp").GetString()), Instante(r.GetProperty("ren").GetString()), vagas);
+            licenca = new LicencaLida(r.GetProperty("licenca").GetString() ?? "", r.GetProperty("usuarioId").GetString() ?? "", Instante(r.GetProperty("exp").GetString()), Instante(r.GetProperty("ren").GetString()), vagas);
             if (licenca.Id.Length == 0 || licenca.ClienteId.Length == 0) { return Nao("formato-invalido"); }
         }
         catch (Exception e) when (e is JsonException or FormatException or KeyNotFoundException or InvalidOperationException)
