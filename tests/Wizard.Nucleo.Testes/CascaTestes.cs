@@ -56,6 +56,14 @@ public class CascaTestes
     }
 
     [Fact]
+    public void Manter_acordado_e_anexar_console_acham_o_kernel32()
+    {
+        Casca.ManterAcordado(true);
+        Casca.ManterAcordado(false);
+        Casca.AnexarConsole();
+    }
+
+    [Fact]
     public void Task_sem_dono_chega_no_registro_de_crash()
     {
         var gravados = new List<string>();
