@@ -24,8 +24,8 @@ var contas = JsonSerializer.Deserialize<Conta[]>(File.ReadAllText(Path.Combine(A
 var crachas = new ConcurrentDictionary<string, long>();
 var trava = new object();
 
-long? Dono(HttpRequest r) =>
-    r.Headers.Authorization.ToString() is var a && a.StartsWith("Bearer ") && crachas.TryGetValue(a[7..], out var id) ? id : null;
+string Cracha(HttpRequest r) => r.Headers.Authorization.ToString() is var a && a.StartsWith("Bearer ") ? a[7..] : "";
+long? Dono(HttpRequest r) => crachas.TryGetValue(Cracha(r), out var id) ? id : null;
 IResult Recusa(int status, string erro) => Results.Json(new { erro }, statusCode: status);
 
 app.Use(async (ctx, proximo) =>
@@ -46,7 +46,7 @@ painel.MapPost("/entrar", (Entrada e) =>
 painel.MapGet("/eu", (HttpRequest r) => Dono(r) is long id ? Results.Json(new { usuarioId = id }) : Recusa(401, "cracha desconhecido"));
 painel.MapPost("/sair", (HttpRequest r) =>
 {
-    crachas.TryRemove(r.Headers.Authorization.ToString().Replace("Bearer ", ""), out _);
+    crachas.TryRemove(Cracha(r), out _);
     return Results.NoContent();
 });
 painel.MapGet("/licenca", () => Recusa(403, "sem licenca ativa"));

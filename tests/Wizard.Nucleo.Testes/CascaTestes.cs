@@ -32,17 +32,12 @@ public class CascaTestes
         var padrao = new Pastas("Teste");
         Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Teste", "dados", "conta.dat"), padrao.ArquivoConta);
 
-        var raiz = Path.Combine(Path.GetTempPath(), "wizard-teste-" + Guid.NewGuid().ToString("N"));
-        var pastas = Pastas.Em(raiz);
-        try
-        {
-            pastas.Criar();
-            pastas.Criar();
-            Assert.All(new[] { pastas.WebView, pastas.Logs, pastas.Atualizacao, pastas.Contas }, p => Assert.True(Directory.Exists(p)));
-            Assert.Equal(Path.Combine(raiz, "estado.json"), pastas.ArquivoEstado);
-            Assert.Empty(Directory.GetFiles(raiz));
-        }
-        finally { Directory.Delete(raiz, true); }
+        using var pasta = new PastaTemporaria();
+        var pastas = pasta.Pastas;
+        pastas.Criar();
+        Assert.All(new[] { pastas.WebView, pastas.Logs, pastas.Atualizacao, pastas.Contas }, p => Assert.True(Directory.Exists(p)));
+        Assert.Equal(Path.Combine(pasta.Caminho, "estado.json"), pastas.ArquivoEstado);
+        Assert.Empty(Directory.GetFiles(pasta.Caminho));
     }
 
     [Fact]
