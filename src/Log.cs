@@ -12,8 +12,8 @@ public static class Log
     // a gente nao tem como sondar nem apagar.
     static readonly Regex PorChave = new(@"(?i)\b(ticket|senha|password|passwd|pwd|cookie|token|secret)\b(""?\s*[:=]\s*""?)([^\s"",;]+)", RegexOptions.Compiled);
     /// <summary>
-    /// Runs after PorChave, so a "ticket: Bearer x" value is already masked; order only matters for
-    /// text matched by both.
+    /// Runs before PorChave: PorChave stops a "ticket: Bearer x" value at the space, so x would stay
+    /// in the clear; order only matters for text matched by both.
     /// </summary>
     static readonly Regex Bearer = new(@"Bearer\s+\S+", RegexOptions.Compiled);
     static readonly Regex Cracha = new(@"wpro_[A-Za-z0-9_\-]+", RegexOptions.Compiled);
@@ -28,8 +28,8 @@ public static class Log
     {
         // Keeps the key and separator ($1$2) so the line still shows which field was there; only
         // the value group becomes [segredo].
-        s = PorChave.Replace(s, "$1$2[segredo]");
         s = Bearer.Replace(s, "Bearer [segredo]");
+        s = PorChave.Replace(s, "$1$2[segredo]");
         s = Cracha.Replace(s, "[segredo]");
         return Jwt.Replace(s, "[segredo]");
     }

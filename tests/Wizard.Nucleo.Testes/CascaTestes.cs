@@ -16,12 +16,14 @@ public class CascaTestes
 
         Log.Info("entrou com senha: abc123");
         Log.Erro("Authorization: Bearer wpro_x1");
+        Log.Info("token: Bearer abc789");
         Log.ApagarAntigos();
 
         var hoje = File.ReadAllText(Path.Combine(pasta.Pastas.Logs, $"{DateTime.Now:yyyy-MM-dd}.log"));
         Assert.Contains("INFO entrou com senha: [segredo]", hoje);
         Assert.Contains("ERRO Authorization: Bearer [segredo]", hoje);
         Assert.DoesNotContain("abc123", hoje);
+        Assert.DoesNotContain("abc789", hoje);
         Assert.False(File.Exists(antigo));
         Assert.True(File.Exists(recente));
     }
