@@ -164,6 +164,9 @@ public sealed class BotDoServidor
                 arquivos[arquivo.Name] = arquivo.Value.GetString()!;
             }
             if (arquivos.Count == 0) return "vazio";
+            // The hash joins names and contents with line breaks, so a content line that reads as
+            // a file name would let another grouping of the same text pass under the same hash.
+            if (arquivos.Values.Any(c => c.Split('\n').Any(NomeValido))) return "formato";
 
             // The comparison is ordinal, so the hash in the JSON must be lowercase hex to match.
             if (Sha256(arquivos) != sha) return "sha256";
@@ -182,7 +185,7 @@ public sealed class BotDoServidor
     /// </summary>
     public static bool NomeValido(string nome) =>
         nome.Length > 3 &&
-        nome.IndexOfAny(new[] { '/', '\\', ':' }) < 0 &&
+        nome.IndexOfAny(new[] { '/', '\\', ':', '\n' }) < 0 &&
         (nome.EndsWith(".js", StringComparison.Ordinal) || nome.EndsWith(".md", StringComparison.Ordinal));
 
     /// <summary>Soma do pacote: nome, quebra de linha, conteudo, quebra de linha, em ordem ordinal.</summary>

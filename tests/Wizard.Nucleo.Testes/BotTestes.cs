@@ -35,6 +35,19 @@ public class BotTestes
     }
 
     [Fact]
+    public void Arquivos_reagrupados_nas_quebras_de_linha_sao_recusados_mesmo_com_a_soma_assinada()
+    {
+        var (publica, privada) = ParDeChaves.Novo();
+        var pacote = Pacote(privada, new() { ["00-a.js"] = "a();", ["NOTAS.md"] = "# notas" });
+        const string arquivos = "\"00-a.js\":\"a();\",\"NOTAS.md\":\"# notas\"";
+        Assert.Contains(arquivos, pacote);
+        var notasNoScript = pacote.Replace(arquivos, "\"00-a.js\":\"a();\\nNOTAS.md\\n# notas\"");
+        var scriptNoNome = pacote.Replace(arquivos, "\"00-a.js\\na();\\nNOTAS.md\":\"# notas\"");
+        Assert.Equal("formato", BotDoServidor.Conferir(notasNoScript, "stonegy", publica, out _));
+        Assert.Equal("nome-invalido", BotDoServidor.Conferir(scriptNoNome, "stonegy", publica, out _));
+    }
+
+    [Fact]
     public void Pacote_sem_arquivos_e_recusado_e_cache_ausente_e_null()
     {
         var (publica, privada) = ParDeChaves.Novo();
