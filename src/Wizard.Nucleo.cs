@@ -10,15 +10,15 @@ namespace Wizard.Nucleo;
 
 public sealed class Conta
 {
-    readonly Produto co;
-    readonly Pastas cp;
+    readonly Produto produto;
+    readonly Pastas pastas;
     ContaGuardada? guardada;
 
     public Conta(Produto produto, Pastas pastas)
     {
-        co = produto;
-        cp = pastas;
-        guardada = Carregar(cp.ArquivoConta);
+        this.produto = produto;
+        this.pastas = pastas;
+        guardada = Carregar(pastas.ArquivoConta);
     }
 
     /// <summary>
@@ -43,8 +43,8 @@ public sealed class Conta
             if (lida is null) { return "resposta inesperada do servidor"; }
             // The email typed by the user is stored, not one from the server response.
             guardada = new ContaGuardada(lida.Value.token, email, lida.Value.expiraEm, lida.Value.usuarioId);
-            Salvar(cp.ArquivoConta, guardada);
-            Log.Info($"conta entrou: {email} ({co.Nome})");
+            Salvar(pastas.ArquivoConta, guardada);
+            Log.Info($"conta entrou: {email} ({produto.Nome})");
             return null;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
@@ -132,7 +132,7 @@ public sealed class Conta
         {
             // A missing file is not an error for File.Delete; IO failures are ignored so logout
             // still completes in memory.
-            File.Delete(cp.ArquivoConta);
+            File.Delete(pastas.ArquivoConta);
         }
         catch (IOException)
         {
