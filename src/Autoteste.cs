@@ -88,20 +88,20 @@ public static class Autoteste
         // signature. Each case below changes exactly one of these through a `with` copy.
         var m = Manifestos.Ler(ManifestoPokeidle014);
         Confere("manifesto real do 0.1.4 vale como pokeidle",
-            Manifestos.Vale(m!, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
+            Manifestos.Vale(m!, "pokeidle", Chaves.ReleasePem));
         Confere("o mesmo conferido como huntera nao vale",
-            !Manifestos.Vale(m!, "huntera", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
-        Confere("versao trocada nao vale", !Manifestos.Vale(m! with { Versao = "0.1.5" }, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
-        Confere("url fora da pasta do produto nao vale", !Manifestos.Vale(m! with { Url = "https://downloads.example/baixar/x.exe" }, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
-        Confere("sem assinatura nao vale", !Manifestos.Vale(m! with { AssinaturaV2 = null }, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
+            !Manifestos.Vale(m!, "huntera", Chaves.ReleasePem));
+        Confere("versao trocada nao vale", !Manifestos.Vale(m! with { Versao = "0.1.5" }, "pokeidle", Chaves.ReleasePem));
+        Confere("url fora da pasta do produto nao vale", !Manifestos.Vale(m! with { Url = "https://downloads.example/baixar/x.exe" }, "pokeidle", Chaves.ReleasePem));
+        Confere("sem assinatura nao vale", !Manifestos.Vale(m! with { AssinaturaV2 = null }, "pokeidle", Chaves.ReleasePem));
         // Bad base64url and too-short signatures must come back false rather than throwing.
-        Confere("assinatura lixo nao vale e nao explode", !Manifestos.Vale(m! with { AssinaturaV2 = "@@@" }, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
-        Confere("assinatura curta nao vale e nao explode", !Manifestos.Vale(m! with { AssinaturaV2 = "AAAA" }, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
+        Confere("assinatura lixo nao vale e nao explode", !Manifestos.Vale(m! with { AssinaturaV2 = "@@@" }, "pokeidle", Chaves.ReleasePem));
+        Confere("assinatura curta nao vale e nao explode", !Manifestos.Vale(m! with { AssinaturaV2 = "AAAA" }, "pokeidle", Chaves.ReleasePem));
 
         var h = Manifestos.Ler(ManifestoHuntera192)!;
-        Confere("manifesto real do Huntera nao vale como pokeidle", !Manifestos.Vale(h, "pokeidle", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----"));
+        Confere("manifesto real do Huntera nao vale como pokeidle", !Manifestos.Vale(h, "pokeidle", Chaves.ReleasePem));
         Confere("assinatura do Huntera confere com a mesma chave de release",
-            Chaves.Confere("-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----", System.Text.Encoding.UTF8.GetBytes(Manifestos.TextoCanonico(h, "huntera")), h.AssinaturaV2!));
+            Chaves.Confere(Chaves.ReleasePem, System.Text.Encoding.UTF8.GetBytes(Manifestos.TextoCanonico(h, "huntera")), h.AssinaturaV2!));
 
         Confere("Ler recusa json sem versao", Manifestos.Ler("{\"url\":\"x\"}") == null);
         Confere("Ler recusa html", Manifestos.Ler("<html>502</html>") == null);
@@ -282,7 +282,7 @@ public static class Autoteste
     }
 
     /// <summary>Pacote assinado do mesmo jeito que o publicar do dono faz.</summary>
-    static string PacoteJson(Ed25519PrivateKeyParameters privada, string produto, string versao, Dictionary<string, string> arquivos, string? shaForcado = null, string prefixo = "bot-v1")
+    static string PacoteJson(Ed25519PrivateKeyParameters privada, string produto, string versao, Dictionary<string, string> arquivos, string? shaForcado = null, string prefixo = BotDoServidor.Prefixo)
     {
         // shaForcado lets a case sign a hash that does not match the files. The signature is still
         // valid, so the refusal must come from recomputing the sha256.
@@ -306,7 +306,7 @@ public static class Autoteste
         var bundle = BotDoServidor.MontarBundle(p!.Arquivos);
         Confere("bot: bundle so com os NN-*.js, em ordem", bundle.IndexOf("a();") < bundle.IndexOf("b();") && bundle.IndexOf("b();") < bundle.IndexOf("c();") && !bundle.Contains("x();") && !bundle.Contains("# notas"));
         Confere("bot: outro produto e recusado", BotDoServidor.Conferir(pacote, "pokeidle", chave, out _) == "outro-produto");
-        Confere("bot: chave de outra pessoa e recusada", BotDoServidor.Conferir(pacote, "stonegy", "-----BEGIN PUBLIC KEY-----\nMCowBQYDK2VwAyEAieCZhOGQXfiznmtbU1Z1HXQ8t4NProU/nZPErOxWKo0=\n-----END PUBLIC KEY-----", out _) == "assinatura");
+        Confere("bot: chave de outra pessoa e recusada", BotDoServidor.Conferir(pacote, "stonegy", Chaves.ReleasePem, out _) == "assinatura");
         Confere("bot: sha256 trocado e recusado", BotDoServidor.Conferir(PacoteJson(privada, "stonegy", "v3.00", arquivos, new string('0', 64)), "stonegy", chave, out _) == "sha256");
         // The edit is made after signing and does not change the signature, so the mismatch shows
         // up in the sha256 check first and is reported as "sha256".
